@@ -43,7 +43,7 @@ namespace AutoUpdateClient
                 set 
                 { 
                     this.value = value;
-                    form.Invalidate(bounds);
+                    form.BeginInvoke(new MethodInvoker(() => form.Invalidate(bounds)));
                 }
                 
              }
@@ -55,7 +55,7 @@ namespace AutoUpdateClient
                  set
                  {
                     maximum = value;
-                    form.Invalidate(bounds);
+                    form.BeginInvoke(new MethodInvoker(() => form.Invalidate(bounds)));
                  }
              }
              
