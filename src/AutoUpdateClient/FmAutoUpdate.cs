@@ -75,7 +75,7 @@ namespace AutoUpdateClient
             
             updateClient = new UpdateClient();
             SocketManager.BinaryInput += SocketManager_BinaryInput;
-            SocketManager.Disconnet += new SocketLib.Client.ClientMessageInputHandler(SocketManager_Disconnet);
+            SocketManager.Disconnet += SocketManager_Disconnet;
             LoadingFileList.LoadedLengthHandler += delegate(long loadedLength)
             {
                 gDIProgressBar.Value = loadedLength;
