@@ -131,7 +131,7 @@ namespace AutoUpdateClient
                                       List<string> serverCheckList = lfList.LoadingFiles.OfType<LoadingFileList.LoadingFile>().Select(l=> l.FileCheckNum).ToList();
                                       List<string> lfListOldCheckList = loadingFiles.LoadingFiles.OfType<LoadingFileList.LoadingFile>().Select(l => l.FileCheckNum).ToList();
                                       var except = serverCheckList.Except(lfListOldCheckList);
-                                      if(except.ToList().Count != 0)
+                                      if(except.Any())
                                       {
                                             loadingFiles = LoadingFileList.LoadFromListUpdateFileShare(ufp);
                                             loadingFiles.UpdateType = ufp.UpdateType;
