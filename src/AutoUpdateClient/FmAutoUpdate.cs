@@ -128,8 +128,8 @@ namespace AutoUpdateClient
                                   else
                                   {
                                       LoadingFileList lfList = LoadingFileList.LoadFromListUpdateFileShare(ufp);
-                                      List<string> serverCheckList = lfList.LoadingFiles.OfType<LoadingFileList.LoadingFile>().Select(l=> l.FileCheckNum).ToList();
-                                      List<string> lfListOldCheckList = loadingFiles.LoadingFiles.OfType<LoadingFileList.LoadingFile>().Select(l => l.FileCheckNum).ToList();
+                                      List<string> serverCheckList = lfList.LoadingFiles.Select(l=> l.FileCheckNum).ToList();
+                                      List<string> lfListOldCheckList = loadingFiles.LoadingFiles.Select(l => l.FileCheckNum).ToList();
                                       var except = serverCheckList.Except(lfListOldCheckList);
                                       if(except.Any())
                                       {
@@ -173,7 +173,7 @@ namespace AutoUpdateClient
                               SendClientFilePart sendClientFilePart;
                               if(readBytes.ReadObject(out sendClientFilePart))
                               {
-                                  LoadingFileList.LoadingFile lf = loadingFiles.LoadingFiles.OfType<LoadingFileList.LoadingFile>().FirstOrDefault(l=>l.FileName == sendClientFilePart.FileName);
+                                  LoadingFileList.LoadingFile lf = loadingFiles.LoadingFiles.FirstOrDefault(l=>l.FileName == sendClientFilePart.FileName);
                                   if(lf != null)
                                   {
                                       LoadingFileList.LoadingFile.FilePart part = lf.FileParts.FirstOrDefault(f=>f.StartPostion == sendClientFilePart.StartPostion);
@@ -192,7 +192,7 @@ namespace AutoUpdateClient
                               SendClientFilePartDone sendClientFilePartDone;
                               if(readBytes.ReadObject(out sendClientFilePartDone))
                               {
-                                  LoadingFileList.LoadingFile doneFile = loadingFiles.LoadingFiles.OfType<LoadingFileList.LoadingFile>().FirstOrDefault(l=>l.FileName == sendClientFilePartDone.FileName);
+                                  LoadingFileList.LoadingFile doneFile = loadingFiles.LoadingFiles.FirstOrDefault(l=>l.FileName == sendClientFilePartDone.FileName);
                                   if(doneFile != null)
                                   {
                                         doneFile.LoopRequestServerFilePart();
